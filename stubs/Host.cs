@@ -139,6 +139,15 @@ namespace DBCtrl
             return ItemAlgoResults.TryGetValue(dutId, out var rows) ? rows.ToList() : new List<proItemAlgoResult_Result>();
         }
 
+        public static void AddItemAlgoResult(long dutId, proItemAlgoResult_Result row)
+        {
+            if (!ItemAlgoResults.TryGetValue(dutId, out var rows))
+            {
+                ItemAlgoResults[dutId] = rows = new List<proItemAlgoResult_Result>();
+            }
+            rows.Add(row);
+        }
+
         public List<proDutInfo_Result> GetDutInfo(long dutId)
         {
             return DutInfos.TryGetValue(dutId, out var rows) ? rows.ToList() : new List<proDutInfo_Result>();
@@ -154,11 +163,7 @@ namespace ResultStatistics
         {
             testplanItem item = null;
             TestplanTools.FindIdInWitchGroup(TestplanInfo.CurPlan, algo.id, ref item);
-            if (!DbNts3.ItemAlgoResults.TryGetValue(soc.DutId, out var rows))
-            {
-                DbNts3.ItemAlgoResults[soc.DutId] = rows = new List<proItemAlgoResult_Result>();
-            }
-            rows.Add(new proItemAlgoResult_Result { algoName = algo.property.name, testPlanAlgoID = algo.id, testPlanItemID = item?.id ?? 0, result = result, algoData = algoData });
+            DbNts3.AddItemAlgoResult(soc.DutId, new proItemAlgoResult_Result { algoName = algo.property.name, testPlanAlgoID = algo.id, testPlanItemID = item?.id ?? 0, result = result, algoData = algoData });
             Logger.AddMsg(EnumLogType.CONSOLE, EnumLogLevel.INFO, EnumSignType.POINT, nameof(AddTestAlgo), "", $"DUT {soc.DutId} {algo.property.name}: result {result} {errInfo} ({elapsedMs} ms)");
             return true;
         }

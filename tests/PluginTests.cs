@@ -59,12 +59,7 @@ public class PluginTests
     static void Station(uint algoId, uint itemId, int result, string name)
     {
         var data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new algorithmData { name = name, result = result }));
-        var row = new proItemAlgoResult_Result { testPlanAlgoID = algoId, testPlanItemID = itemId, result = result, algoData = data };
-        if (!DbNts3.ItemAlgoResults.TryGetValue(Dut, out var rows))
-        {
-            DbNts3.ItemAlgoResults[Dut] = rows = new List<proItemAlgoResult_Result>();
-        }
-        rows.Add(row);
+        DbNts3.AddItemAlgoResult(Dut, new proItemAlgoResult_Result { testPlanAlgoID = algoId, testPlanItemID = itemId, result = result, algoData = data });
     }
 
     bool Run(testplanItem item)
