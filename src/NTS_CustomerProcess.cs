@@ -423,7 +423,7 @@ namespace ALRATRA
                         strData = JsonConvert.SerializeObject(testResult);
                         senddata.Add("data", strData);
                         // FindIndex returns the first entry whose result is TEST_FAIL; the
-                        // reported error_string is taken from the entry just before it.
+                        // reported error_string is taken from that entry.
                         var i = dbItemAlgoResults.FindIndex(p => p.result == (int)EnumErrorCode.TEST_FAIL);
                         if (i == -1)
                         {
@@ -437,10 +437,7 @@ namespace ALRATRA
                         }
                         else
                         {
-                            // When the first TEST_FAIL entry is at index 0, i - 1 is -1 and the
-                            // indexer throws; the catch below then reports ERR_EXECPTION instead
-                            // of uploading.
-                            var _value = dbItemAlgoResults[i - 1].result.ToString();
+                            var _value = dbItemAlgoResults[i].result.ToString();
                             senddata.Add("error_string", _value);
                             senddata.Add("result", "FAIL");
                             Log.AddMsg(EnumLogType.CONSOLE, EnumLogLevel.INFO, EnumSignType.POINT, System.Reflection.MethodBase.GetCurrentMethod().Name, "", soc.DutId.ToString() + ":" + _value);

@@ -143,6 +143,16 @@ public class PluginTests
         Assert.Equal("FALSE", pairs["IsGlued"]);
         Assert.Equal("0", pairs["error_string"]);
         Assert.Equal("PASS", pairs["result"]);
+
+        // A test-failed row reports its own code, also when it follows a passing row or comes first.
+        var fail = ((int)EnumErrorCode.TEST_FAIL).ToString();
+        Station(31, 30, (int)EnumErrorCode.TEST_FAIL, "try2");
+        Assert.True(Run(upload));
+        Assert.Equal((fail, "FAIL"), (Mes.Requests.Last().pairs["error_string"], Mes.Requests.Last().pairs["result"]));
+        DbNts3.ItemAlgoResults.Clear();
+        Station(31, 30, (int)EnumErrorCode.TEST_FAIL, "try2");
+        Assert.True(Run(upload));
+        Assert.Equal((fail, "FAIL"), (Mes.Requests.Last().pairs["error_string"], Mes.Requests.Last().pairs["result"]));
     }
 
     [Fact]
