@@ -551,7 +551,7 @@ namespace ALRATRA
                     NEXTAS.testplanItem ta = null;
                     // Uses the plan's current global state rather than the testplan argument; a
                     // row whose algo id is not found leaves ta null and the next line throws.
-                    TestplanTools.FindItem(TestplanInfo.CurPlan.objects, (UInt64)i.testPlanAlgoID, ref ta);
+                    TestplanTools.FindItem(TestplanInfo.CurPlan.objects, algoId, ref ta);
                     if (ta.is_upload_mes)
                     {
                         if (i.result == 0)
@@ -569,7 +569,7 @@ namespace ALRATRA
                         else
                         {
                             NEXTAS.testplanItem tp = null;
-                            TestplanTools.FindIdInWitchGroup(TestplanInfo.CurPlan, (UInt64)i.testPlanItemID, ref tp);
+                            TestplanTools.FindIdInWitchGroup(TestplanInfo.CurPlan, itemId, ref tp);
                             if (tp != null)
                             {
                                 if (tp.property.name == "one_pass_is_pass")
