@@ -113,11 +113,7 @@ namespace ALRATRA
             bool retVal = true;
             result = 0;
             string errInfo = "";
-            Dictionary<string, string> param = new Dictionary<string, string>();
-            response resp = new response();
             test_param Param = MessageCtrl.TranlateParam(soc, testplanAlgo, (int)EnumTestplanType.TESTPLAN_ALGO);
-            // Station 0 maps to "A", 1 to "B", and so on.
-            string strStationId = ((char)((int)'A' + stationId)).ToString();
             byte[] retValue = null;
             Stopwatch timer = new Stopwatch(); timer.Start();
             try
