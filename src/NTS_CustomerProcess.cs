@@ -538,58 +538,58 @@ namespace ALRATRA
             {
                 lstAlgorithmDatas = new List<NEXTAS.algorithmData>();
             }
-            foreach (var i in dbItemAlgoResults)
+            foreach (var row in dbItemAlgoResults)
             {
-                if (i.algoData != null && i.algoData.Length != 0)
+                if (row.algoData != null && row.algoData.Length != 0)
                 {
-                    UInt64 algoId = (UInt64)i.testPlanAlgoID;
-                    UInt64 itemId = (UInt64)i.testPlanItemID;
+                    UInt64 algoId = (UInt64)row.testPlanAlgoID;
+                    UInt64 itemId = (UInt64)row.testPlanItemID;
                     NEXTAS.testplanItem ta = null;
                     // Uses the plan's current global state rather than the testplan argument; a
                     // row whose algo id is not found leaves ta null and the next line throws.
                     TestplanTools.FindItem(TestplanInfo.CurPlan.objects, algoId, ref ta);
                     if (ta.is_upload_mes)
                     {
-                        if (i.result == 0)
+                        if (row.result == 0)
                         {
-                            var algoResult = CommonTools.Bytes2Object<NEXTAS.algorithmData>(i.algoData);
+                            var algoResult = CommonTools.Bytes2Object<NEXTAS.algorithmData>(row.algoData);
                             if (Common.Config.GlobalConfig.System.IsMesUseTestplanItemId)
                             {
                                 algoResult.name = ta.text;
                             }
                             // The stored verdict overrides whatever result the serialized data
                             // held.
-                            algoResult.result = i.result;
+                            algoResult.result = row.result;
                             lstAlgorithmDatas.Add(algoResult);
                         }
                         else
                         {
-                            NEXTAS.testplanItem tp = null;
-                            TestplanTools.FindIdInWitchGroup(TestplanInfo.CurPlan, itemId, ref tp);
-                            if (tp != null)
+                            NEXTAS.testplanItem group = null;
+                            TestplanTools.FindIdInWitchGroup(TestplanInfo.CurPlan, itemId, ref group);
+                            if (group != null)
                             {
-                                if (tp.property.name == "one_pass_is_pass")
+                                if (group.property.name == "one_pass_is_pass")
                                 {
-                                    var _testItem = tp.objects.Last();
+                                    var _testItem = group.objects.Last();
                                     if (_testItem.id == itemId)
                                     {
-                                        var algoResult = CommonTools.Bytes2Object<NEXTAS.algorithmData>(i.algoData);
+                                        var algoResult = CommonTools.Bytes2Object<NEXTAS.algorithmData>(row.algoData);
                                         if (Common.Config.GlobalConfig.System.IsMesUseTestplanItemId)
                                         {
                                             algoResult.name = ta.text;
                                         }
-                                        algoResult.result = i.result;
+                                        algoResult.result = row.result;
                                         lstAlgorithmDatas.Add(algoResult);
                                     }
                                 }
                                 else
                                 {
-                                    var algoResult = CommonTools.Bytes2Object<NEXTAS.algorithmData>(i.algoData);
+                                    var algoResult = CommonTools.Bytes2Object<NEXTAS.algorithmData>(row.algoData);
                                     if (Common.Config.GlobalConfig.System.IsMesUseTestplanItemId)
                                     {
                                         algoResult.name = ta.text;
                                     }
-                                    algoResult.result = i.result;
+                                    algoResult.result = row.result;
                                     lstAlgorithmDatas.Add(algoResult);
                                 }
                             }
